@@ -162,11 +162,9 @@ namespace SandBox.ViewModelCollection.CampaignStartingOptions
             }
 
             IsOnOptionsPage = true;
-            IEnumerable<string> categoryIds = new[] { "general" }.Concat(_options
-                .GetAllOptions()
-                .Select(option => option.CategoryId)
-                .Where(categoryId => categoryId != "general")
-                .Distinct());
+            IEnumerable<string> categoryIds = new[] { "general" }
+                .Concat(_options.GetAllOptions().Select(option => option.CategoryId))
+                .Distinct();
             foreach (string categoryId in categoryIds)
             {
                 Categories.Add(new StartingOptionCategoryVM(
