@@ -63,7 +63,7 @@ namespace DRADATO.CampaignModifiers.Tests
         [Fact]
         public void MenuEntryKeepsTheGamesEntryButOpensTheModifierScreen()
         {
-            InitialStateOption entry = _game.Module.GetInitialStateOptionWithId("StoryModeNewGame");
+            InitialStateOption entry = _game.Module.GetInitialStateOptionWithId(GameSession.NewCampaignId);
             Assert.Equal(("New Campaign", 1, "Start a new story campaign."),
                 (entry.Name, entry.OrderIndex, entry.EnabledHint));
             Assert.Equal((false, null), entry.IsDisabledAndReason());
